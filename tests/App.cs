@@ -78,6 +78,8 @@ namespace QuavoLin.QuickSupport.Tests
 
         public bool SaidOnStderr(string contains) { lock (errors) return errors.Any(l => l.Contains(contains)); }
 
+        public bool Posted(string ev) { lock (posts) return posts.Any(m => m.TryGetValue("event", out var e) && Equals(e, ev)); }
+
         public void Dispose()
         {
             try { process.Kill(); process.WaitForExit(5000); } catch (Exception) { }

@@ -36,7 +36,7 @@ namespace QuavoLin.QuickSupport.Tests
         }
 
         [Fact]
-        public void ControlOffStopsInjection()
+        public void ControlOffStopsInjectionAndTheOwnDesktopIsNotBlocked()
         {
             using (var app = new App())
             {
@@ -47,6 +47,9 @@ namespace QuavoLin.QuickSupport.Tests
                 app.Result("input:inject", new { kind = "key-down", key = 68 });
                 app.Stderr("vk=68");
                 Assert.False(app.SaidOnStderr("vk=67"));
+                // The user's own desktop is never reported as blocked.
+                System.Threading.Thread.Sleep(1500);
+                Assert.False(app.Posted("session:blocked"));
             }
         }
 
