@@ -122,9 +122,8 @@ namespace QuavoLin.QuickSupport
 
         private void List(IEnumerable<string> parts)
         {
-            var lines = parts.ToArray();
             Directory.CreateDirectory(Path.GetDirectoryName(list));
-            File.WriteAllLines(list, lines);
+            File.WriteAllLines(list, parts.ToArray());
         }
     }
 }
