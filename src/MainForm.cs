@@ -68,7 +68,7 @@ namespace QuavoLin.QuickSupport
             },
                 () => active || pageBusy.Length > 0 || (bridge != null && bridge.IsActive),
                 () => { ExitCode = 0; Close(); });
-            // Smoke runs never check for updates, and at 133 they never start the bridge either.
+            // Smoke runs never check for updates, and they never start the bridge either.
             if (smoke == null) updates.StartChecks();
             files.CleanupLeftovers();
             blockedTimer.Tick += (s, e) => PollBlocked();
