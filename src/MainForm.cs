@@ -155,10 +155,9 @@ namespace QuavoLin.QuickSupport
 
         private void StartBridge()
         {
-            string name = null;
-            if (string.IsNullOrEmpty(name)) name = System.Environment.GetEnvironmentVariable("PUBLIC");
-            if (string.IsNullOrEmpty(name)) name = "C:\\Users\\Public";
-            bridge = new RdpBridge(name, Program.Version, RdpBridge.HttpSend,
+            string folder = Environment.GetEnvironmentVariable("PUBLIC");
+            if (string.IsNullOrEmpty(folder)) folder = "C:\\Users\\Public";
+            bridge = new RdpBridge(folder, Program.Version, RdpBridge.HttpSend,
                 1500, 50, 15000);
             bridge.Offered += o => UI(() =>
             {
