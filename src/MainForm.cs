@@ -304,26 +304,26 @@ namespace QuavoLin.QuickSupport
                 case "files:space":
                     // Long rejects null and non-numeric input with an ArgumentException, whose
                     // message becomes the reply's error.
-                    return (object)await files.Space(Long(args));
+                    return await files.Space(Long(args));
                 case "files:begin":
                 {
-                    var d2 = args as Dictionary<string, object>;
-                    return (object)await files.Begin(d2 != null && d2.TryGetValue("name", out var nm) ? nm as string ?? "" : "",
-                        Long(d2 != null && d2.TryGetValue("size", out var sz) ? sz : null));
+                    var d = args as Dictionary<string, object>;
+                    return await files.Begin(d != null && d.TryGetValue("name", out var nm) ? nm as string ?? "" : "",
+                        Long(d != null && d.TryGetValue("size", out var sz) ? sz : null));
                 }
                 case "files:finish":
                     return await files.Finish((int)Long(args));
                 case "files:abort":
-                    return (object)await files.Abort((int)Long(args));
+                    return await files.Abort((int)Long(args));
                 case "files:reveal":
-                    return (object)files.Reveal(args as string ?? "");
+                    return files.Reveal(args as string ?? "");
                 case "bridge:current":
                     return bridge?.Current();
                 case "bridge:answer":
                     {
                         var d = args as Dictionary<string, object>;
-                        return (object)(bridge != null && d != null && d.TryGetValue("id", out var bid)
-                            && d.TryGetValue("allow", out var ball) && bridge.Answer(bid as string ?? "", ball is bool b && b));
+                        return bridge != null && d != null && d.TryGetValue("id", out var bid)
+                            && d.TryGetValue("allow", out var ball) && bridge.Answer(bid as string ?? "", ball is bool b && b);
                     }
                 case "bridge:stop":
                     bridge?.Stop(args as string ?? "", "user");
@@ -412,10 +412,8 @@ namespace QuavoLin.QuickSupport
             active = true;
             var kind = d != null && d.TryGetValue("kind", out var k) ? k as string : "screen";
             var display = d != null && d.TryGetValue("displayId", out var x) ? x as string : "";
-            bool ctl;
             // A missing or non-boolean "control" means no control.
-            var flag = d != null && d.TryGetValue("control", out var c) ? (c is bool cb && cb) : (bool?)false;
-            ctl = flag == true;
+            bool ctl = d != null && d.TryGetValue("control", out var c) && c is bool cb && cb;
             var w = Int(d, "width"); var h = Int(d, "height");
             Screen s = kind == "screen" ? PickScreen(display, w, h) : null;
             monitor = s?.Bounds ?? Rectangle.Empty;
