@@ -396,8 +396,7 @@ namespace QuavoLin.QuickSupport
 
                     string name = UpdateRules.ManifestName(latestText);
                     if (name == null) return offer;
-                    byte[] mraw = await Get(http, site + "/download/" + name);
-                    byte[] bytes = mraw;
+                    byte[] bytes = await Get(http, site + "/download/" + name);
                     byte[] sigRaw = await Get(http, site + "/download/" + name + ".sig");
                     string sigText = enc.GetString(sigRaw);
                     bool ok = UpdateRules.Verify(bytes, sigText, keys);
@@ -486,7 +485,7 @@ namespace QuavoLin.QuickSupport
                 try { File.Delete(NoteFile); } catch (Exception) { }
                 try { Directory.Delete(dir, true); } catch (Exception) { }
                 Set(new Dictionary<string, object> { ["state"] = "error", ["version"] = d.Version, ["note"] = d.Note,
-                                                     ["error"] = (e as UpdateError) != null ? ((UpdateError)e).Code : "failed",
+                                                     ["error"] = e is UpdateError u ? u.Code : "failed",
                                                      ["message"] = e.Message });
             }
         }
