@@ -31,7 +31,7 @@ namespace QuavoLin.QuickSupport
             bool hasKey = false;
             try
             {
-                foreach (var kv in (Dictionary<string, object>)Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(file)))
+                foreach (var kv in Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(file)))
                 {
                     if (kv.Key == "hostKey") hasKey = true;
                     // A stored relayUrl is skipped so the environment value set above stays in
